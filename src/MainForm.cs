@@ -142,10 +142,14 @@ namespace demo
 				objResponse.Close();
 				return true;
 			}
-			catch
+			catch (Exception e)
 			{
 				// Any failure, including a 404 or a timeout, returns false; callers ignore the
-				// result, and the request still reaches the log.
+				// result, and the request still reaches the log. An error status such as 404 still
+				// carries a response, closed here too to free its kept-alive connection.
+				WebException webException = e as WebException;
+				if (webException != null && webException.Response != null)
+					webException.Response.Close();
 				return false;
 			}
 		}
