@@ -191,7 +191,7 @@ namespace demo
 			return latest-earliest;
 		}
 
-		private double GetNumberOfErrors (ILog log)
+		private int GetNumberOfErrors (ILog log)
 		{
 			int errors = 0;
 			foreach (ILogEntry entry in log)
